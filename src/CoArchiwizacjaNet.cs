@@ -31,6 +31,7 @@ namespace ArchiwizacjaNet
 		public CoArchiwizacjaNet()
 		{
 			userSvc = new UserService();
+			ServicePointManager.ServerCertificateValidationCallback = ValidateRemoteCertificate;
 		}
 
 		public void SetServiceUrl(string url)
