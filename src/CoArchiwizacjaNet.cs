@@ -302,9 +302,8 @@ namespace ArchiwizacjaNet
 		/// </summary>
 		private void HandleException(Exception ex)
 		{
-			// Starts as E_FAIL (-2147467259 is 0x80004005); only an authentication failure
-			// reported by the service replaces it.
-			int errno = -2147467259;
+			// Starts as E_FAIL; only an authentication failure reported by the service replaces it.
+			int errno = E_FAIL;
 			// Methods that use userCredentials before Login or SetCredentials end up here, so this
 			// case is reported as "not logged in".
 			if (ex is NullReferenceException)
@@ -320,10 +319,9 @@ namespace ArchiwizacjaNet
 				ArchiveServiceException archiveServiceException = (ArchiveServiceException)xmlSerializer.Deserialize(textReader);
 				if (archiveServiceException.Type == ServiceErrorType.AuthentiactionFailed)
 				{
-					// An inactive account maps to E_INVALIDARG (-2147024809), any other failed
-					// sign-in to E_ACCESSDENIED (-2147024891), so the caller can tell activation
-					// apart from wrong credentials.
-					errno = ((archiveServiceException.StateDetails.State == AccountState.Inactive) ? (-2147024809) : (-2147024891));
+					// An inactive account maps to E_INVALIDARG, any other failed sign-in to
+					// E_ACCESSDENIED, so the caller can tell activation apart from wrong credentials.
+					errno = archiveServiceException.StateDetails.State == AccountState.Inactive ? E_INVALIDARG : E_ACCESSDENIED;
 				}
 				lastError = archiveServiceException.Message;
 			}
