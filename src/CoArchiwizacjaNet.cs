@@ -312,7 +312,7 @@ namespace ArchiwizacjaNet
 			}
 			else if (ex is SoapException)
 			{
-				XmlSerializer xmlSerializer = new XmlSerializer(typeof(ArchiveServiceException), "http://cloudservices.example/ArchiwizacjaWChmurze");
+				XmlSerializer xmlSerializer = new XmlSerializer(typeof(ArchiveServiceException), UserService.Ns);
 				// The SOAP fault detail is read as an ArchiveServiceException in the service
 				// namespace; the message shown to the user is the one the service sent.
 				TextReader textReader = new StringReader((ex as SoapException).Detail.InnerXml);
