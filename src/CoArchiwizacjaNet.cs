@@ -221,8 +221,7 @@ namespace ArchiwizacjaNet
 		{
 			try
 			{
-				string[] array = userSvc.ListArchiveFiles(userCredentials, archiveName);
-				return array;
+				return userSvc.ListArchiveFiles(userCredentials, archiveName);
 			}
 			catch (Exception ex)
 			{
@@ -233,7 +232,6 @@ namespace ArchiwizacjaNet
 
 		public ArchiveInfoGT GetArchiveInfo(string archiveName)
 		{
-			ArchiveInfoGT result;
 			try
 			{
 				ArchiveInfo archiveInfo = userSvc.GetArchiveInfo(userCredentials, archiveName);
@@ -249,14 +247,13 @@ namespace ArchiwizacjaNet
 				archiveInfoGT.Length = archiveInfo.Length;
 				archiveInfoGT.Date = archiveInfo.Date.ToString();
 				archiveInfoGT.Complete = archiveInfo.Complete;
-				result = archiveInfoGT;
+				return archiveInfoGT;
 			}
 			catch (Exception ex)
 			{
 				HandleException(ex);
-				result = default(ArchiveInfoGT);
+				return default(ArchiveInfoGT);
 			}
-			return result;
 		}
 
 		public void DeleteArchives(string archiveName)
@@ -287,8 +284,7 @@ namespace ArchiwizacjaNet
 		{
 			try
 			{
-				bool result = userSvc.ResetPassword(email, resetCode, newPassword);
-				return result;
+				return userSvc.ResetPassword(email, resetCode, newPassword);
 			}
 			catch (Exception ex)
 			{
