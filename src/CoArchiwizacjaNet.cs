@@ -358,24 +358,19 @@ namespace ArchiwizacjaNet
 			result.DateFrom = input.DateFrom.ToLongDateString();
 			result.DateTo = input.DateTo.ToLongDateString();
 			SubscriptionDefinition definition = input.Definition;
-			result.Definition = default(SubscriptionDefinitionInfoGT);
 			result.Definition.Name = definition.Name;
 			result.Definition.DefaultLength = definition.DefaultLength;
 			result.Definition.DefaultLengthUnit = (int)definition.DefaultLengthUnit;
 			result.Definition.MaxTotalByteCount = definition.MaxTotalByteCount;
-			result.Definition.MaxUploadCount = default(LimitDefinitionInt);
 			result.Definition.MaxUploadCount.Max = definition.MaxUploadCount.Max;
 			result.Definition.MaxUploadCount.WindowLength = definition.MaxUploadCount.WindowLength;
 			result.Definition.MaxUploadCount.WindowLengthUnit = (int)definition.MaxUploadCount.WindowLengthUnit;
-			result.Definition.MaxUploadedByteCount = default(LimitDefinitionLong);
 			result.Definition.MaxUploadedByteCount.Max = definition.MaxUploadedByteCount.Max;
 			result.Definition.MaxUploadedByteCount.WindowLength = definition.MaxUploadedByteCount.WindowLength;
 			result.Definition.MaxUploadedByteCount.WindowLengthUnit = (int)definition.MaxUploadedByteCount.WindowLengthUnit;
-			result.Definition.MaxDownloadCount = default(LimitDefinitionInt);
 			result.Definition.MaxDownloadCount.Max = definition.MaxDownloadCount.Max;
 			result.Definition.MaxDownloadCount.WindowLength = definition.MaxDownloadCount.WindowLength;
 			result.Definition.MaxDownloadCount.WindowLengthUnit = (int)definition.MaxDownloadCount.WindowLengthUnit;
-			result.Definition.MaxDownloadedByteCount = default(LimitDefinitionLong);
 			result.Definition.MaxDownloadedByteCount.Max = definition.MaxDownloadedByteCount.Max;
 			result.Definition.MaxDownloadedByteCount.WindowLength = definition.MaxDownloadedByteCount.WindowLength;
 			result.Definition.MaxDownloadedByteCount.WindowLengthUnit = (int)definition.MaxDownloadedByteCount.WindowLengthUnit;
@@ -384,16 +379,12 @@ namespace ArchiwizacjaNet
 			// defaults.
 			if (copyLimitUsage)
 			{
-				result.UploadCount = default(LimitUsageInt);
 				result.UploadCount.From = input.UploadCount.From.ToLongDateString();
 				result.UploadCount.Used = input.UploadCount.Used;
-				result.UploadedByteCount = default(LimitUsageLong);
 				result.UploadedByteCount.From = input.UploadedByteCount.From.ToLongDateString();
 				result.UploadedByteCount.Used = input.UploadedByteCount.Used;
-				result.DownloadCount = default(LimitUsageInt);
 				result.DownloadCount.From = input.DownloadCount.From.ToLongDateString();
 				result.DownloadCount.Used = input.DownloadCount.Used;
-				result.DownloadedByteCount = default(LimitUsageLong);
 				result.DownloadedByteCount.From = input.DownloadedByteCount.From.ToLongDateString();
 				result.DownloadedByteCount.Used = input.DownloadedByteCount.Used;
 			}
