@@ -104,11 +104,11 @@ namespace ArchiwizacjaNet
 			userCredentials.Password = password;
 		}
 
-		public void GetCredentials(out string emial, out string password)
+		public void GetCredentials(out string email, out string password)
 		{
 			if (userCredentials != null)
 			{
-				emial = userCredentials.Email;
+				email = userCredentials.Email;
 				password = userCredentials.Password;
 				return;
 			}

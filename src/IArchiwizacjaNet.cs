@@ -11,7 +11,7 @@ namespace ArchiwizacjaNet
 		void ActivateAccount(string email, string password, string licNumber, string newPassword);
 		void CreateAccount(string email, string licNumber);
 		void SetCredentials(string email, string password);
-		void GetCredentials(out string emial, out string password);
+		void GetCredentials(out string email, out string password);
 		void ChangeEmail(string email);
 		void ChangePassword(string newPassword);
 		SubscriptionInfoGT GetSubscriptionInfo();
