@@ -196,19 +196,19 @@ namespace ArchiwizacjaNet
 				{
 					return null;
 				}
-				ArchiveInfoGT[] array = new ArchiveInfoGT[list.Count];
-				int num = 0;
+				ArchiveInfoGT[] result = new ArchiveInfoGT[list.Count];
+				int index = 0;
 				foreach (ArchiveInfo item in list)
 				{
 					// ArchiveInfoGT is a struct, so elements of the new array can be set in place.
-					array[num].Name = item.Name;
+					result[index].Name = item.Name;
 					// Dates go out as strings formatted with the current culture.
-					array[num].Date = item.Date.ToString();
-					array[num].Length = item.Length;
-					array[num].Complete = item.Complete;
-					num++;
+					result[index].Date = item.Date.ToString();
+					result[index].Length = item.Length;
+					result[index].Complete = item.Complete;
+					index++;
 				}
-				return array;
+				return result;
 			}
 			catch (Exception ex)
 			{
